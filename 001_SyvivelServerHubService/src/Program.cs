@@ -39,7 +39,7 @@ await using var localAdmin = LocalAdminHost.IsEnabled
 app.Logger.LogInformation("Local admin interface: {Endpoint}", localAdmin?.EndpointDescription ?? "disabled");
 await app.WaitForShutdownAsync();
 
-public partial class Program
+partial class Program
 {
     internal static void AddHubServices(IServiceCollection services)
     {
