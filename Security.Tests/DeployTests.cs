@@ -1,4 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
 using Stubs;
 using Syvivel.Models.Config;
 using Xunit;
@@ -31,5 +32,32 @@ public class DeployTests
         Assert.Equal(1, f5.Saves);
         Assert.Equal(["failover"], f5.SyncedGroups);
         Assert.Empty(deployment.Hub.Tokens);
+    }
+
+    [Fact]
+    public async Task FortiGateImportsTheCertificateAndMovesTheSettingsUsingThePreviousOne()
+    {
+        await using var fortigate = new FortiGate("token");
+        await fortigate.StartAsync(0);
+        var parameters = new Dictionary<string, string> { ["fgt_address"] = fortigate.Url, ["cert_name"] = "www", ["allow_invalid_tls"] = "true" };
+
+        await using (var first = await Deployment.Start())
+        {
+            AssertSucceeded(await first.Run("Syvivel.Providers.DeploymentTasks.FortiGate", parameters, new() { ["api_token"] = "token" }));
+        }
+
+        var previous = Assert.Single(fortigate.Certificates.Keys, k => k.StartsWith("www_"));
+        fortigate.Objects["firewall/vip/web"] = new() { ["name"] = "web", ["ssl-certificate"] = new JsonArray(new JsonObject { ["name"] = previous }) };
+        fortigate.Objects["vpn.ssl/settings"]["servercert"] = previous;
+        await Task.Delay(1100); // names carry the time to the second
+
+        await using var second = await Deployment.Start();
+        AssertSucceeded(await second.Run("Syvivel.Providers.DeploymentTasks.FortiGate", parameters, new() { ["api_token"] = "token" }));
+
+        var current = Assert.Single(fortigate.Certificates.Values, c => c.Name.StartsWith("www_"));
+        Assert.Equal(second.Leaf.Thumbprint, Thumbprint(current.Pem));
+        Assert.Equal(current.Name, (string?)fortigate.Objects["firewall/vip/web"]["ssl-certificate"]![0]!["name"]);
+        Assert.Equal(current.Name, (string?)fortigate.Objects["vpn.ssl/settings"]["servercert"]);
+        Assert.Contains(second.Intermediate.Thumbprint, fortigate.CaCertificates.Values.Select(Thumbprint));
     }
 }

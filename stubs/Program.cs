@@ -1,7 +1,8 @@
 /*
  * Starts one stand-in, not part of the product, on 127.0.0.1 until Ctrl+C:
  *   hub <port> <certificate.pfx>
- *   f5 | fortigate | kemp | netscaler | panos | sonicwall <port> <username> <password or API token>
+ *   f5 | kemp | netscaler | panos | sonicwall <port> <username> <password>
+ *   fortigate <port> <API token>
  *   google <port> <service account key file>
  */
 namespace Stubs;
@@ -20,6 +21,7 @@ internal static class StubsProgram
         {
             "hub" => new ManagementHub(File.ReadAllBytes(args[2])),
             "f5" => new F5BigIp(args[2], args[3]),
+            "fortigate" => new FortiGate(args[2]),
             _ => throw new ArgumentException("Unknown stand-in " + args[0])
         };
 
