@@ -60,4 +60,25 @@ public class DeployTests
         Assert.Equal(current.Name, (string?)fortigate.Objects["vpn.ssl/settings"]["servercert"]);
         Assert.Contains(second.Intermediate.Thumbprint, fortigate.CaCertificates.Values.Select(Thumbprint));
     }
+
+    [Fact]
+    public async Task KempLoadMasterReplacesTheCertificateAndReassignsItsVirtualServices()
+    {
+        await using var kemp = new KempLoadMaster("bal", "secret", "key123");
+        await kemp.StartAsync(0);
+        var parameters = new Dictionary<string, string> { ["lm_address"] = kemp.Url, ["cert_name"] = "www", ["reassign_virtual_services"] = "true", ["allow_invalid_tls"] = "true" };
+
+        await using (var first = await Deployment.Start())
+        {
+            AssertSucceeded(await first.Run("Syvivel.Providers.DeploymentTasks.KempLoadMaster", parameters, new() { ["username"] = "bal", ["password"] = "secret" }));
+        }
+
+        kemp.AddVirtualService("web", "www");
+        await using var second = await Deployment.Start();
+        AssertSucceeded(await second.Run("Syvivel.Providers.DeploymentTasks.KempLoadMaster", parameters, new() { ["api_key"] = "key123" }));
+
+        Assert.Equal(second.Leaf.Thumbprint, Thumbprint(kemp.Certificates["www"]));
+        Assert.Equal([second.Leaf.Thumbprint.ToLowerInvariant()], kemp.VirtualServices.Single().Serving);
+        Assert.Contains(kemp.Intermediates, i => i.Key.EndsWith("-" + second.Intermediate.Thumbprint.ToLowerInvariant()) && Thumbprint(i.Value) == second.Intermediate.Thumbprint);
+    }
 }

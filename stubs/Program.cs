@@ -1,8 +1,9 @@
 /*
  * Starts one stand-in, not part of the product, on 127.0.0.1 until Ctrl+C:
  *   hub <port> <certificate.pfx>
- *   f5 | kemp | netscaler | panos | sonicwall <port> <username> <password>
+ *   f5 | netscaler | panos | sonicwall <port> <username> <password>
  *   fortigate <port> <API token>
+ *   kemp <port> <username> <password> [API key]
  *   google <port> <service account key file>
  */
 namespace Stubs;
@@ -22,6 +23,7 @@ internal static class StubsProgram
             "hub" => new ManagementHub(File.ReadAllBytes(args[2])),
             "f5" => new F5BigIp(args[2], args[3]),
             "fortigate" => new FortiGate(args[2]),
+            "kemp" => new KempLoadMaster(args[2], args[3], args.ElementAtOrDefault(4)),
             _ => throw new ArgumentException("Unknown stand-in " + args[0])
         };
 
