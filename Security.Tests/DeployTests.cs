@@ -81,4 +81,27 @@ public class DeployTests
         Assert.Equal([second.Leaf.Thumbprint.ToLowerInvariant()], kemp.VirtualServices.Single().Serving);
         Assert.Contains(kemp.Intermediates, i => i.Key.EndsWith("-" + second.Intermediate.Thumbprint.ToLowerInvariant()) && Thumbprint(i.Value) == second.Intermediate.Thumbprint);
     }
+
+    [Fact]
+    public async Task NetScalerUpdatesThePairLinksItsIssuerAndRemovesThePreviousFiles()
+    {
+        await using var netScaler = new NetScaler("nsroot", "secret");
+        await netScaler.StartAsync(0);
+        var parameters = new Dictionary<string, string> { ["ns_address"] = netScaler.Url, ["certkey_name"] = "www", ["allow_invalid_tls"] = "true" };
+        var credentials = new Dictionary<string, string> { ["username"] = "nsroot", ["password"] = "secret" };
+
+        await using (var first = await Deployment.Start())
+        {
+            AssertSucceeded(await first.Run("Syvivel.Providers.DeploymentTasks.NetScaler", parameters, credentials));
+        }
+
+        await using var second = await Deployment.Start();
+        AssertSucceeded(await second.Run("Syvivel.Providers.DeploymentTasks.NetScaler", parameters, credentials));
+
+        var pair = netScaler.CertKeys["www"];
+        Assert.Equal(second.Leaf.Thumbprint, Thumbprint(netScaler.Files[pair.Cert]));
+        Assert.Equal(second.Intermediate.Thumbprint, Thumbprint(netScaler.Files[netScaler.CertKeys[pair.LinkCertKeyName!].Cert]));
+        Assert.Equal(4, netScaler.Files.Count); // the pair's two files and the two intermediates'
+        Assert.Equal(2, netScaler.Saves);
+    }
 }
