@@ -104,4 +104,20 @@ public class DeployTests
         Assert.Equal(4, netScaler.Files.Count); // the pair's two files and the two intermediates'
         Assert.Equal(2, netScaler.Saves);
     }
+
+    [Fact]
+    public async Task PaloAltoImportsIntoTheVirtualSystemAndCommits()
+    {
+        await using var deployment = await Deployment.Start();
+        await using var panOs = new PanOs("admin", "secret");
+        await panOs.StartAsync(0);
+        var parameters = new Dictionary<string, string> { ["panos_address"] = panOs.Url, ["cert_name"] = "www", ["vsys"] = "vsys1", ["allow_invalid_tls"] = "true" };
+        var credentials = new Dictionary<string, string> { ["username"] = "admin", ["password"] = "secret" };
+
+        AssertSucceeded(await deployment.Run("Syvivel.Providers.DeploymentTasks.PaloAlto", parameters, credentials));
+        Assert.Equal(deployment.Leaf.Thumbprint, Thumbprint(panOs.Running["vsys1/www"].PublicKey));
+
+        var rerun = await deployment.Run("Syvivel.Providers.DeploymentTasks.PaloAlto", parameters, credentials);
+        Assert.Contains("already up to date", Assert.Single(rerun).Message);
+    }
 }
