@@ -120,4 +120,62 @@ public class DeployTests
         var rerun = await deployment.Run("Syvivel.Providers.DeploymentTasks.PaloAlto", parameters, credentials);
         Assert.Contains("already up to date", Assert.Single(rerun).Message);
     }
+
+    [Fact]
+    public async Task SonicWallImportsSwitchesTheSettingsAndDeletesThePreviousCertificate()
+    {
+        await using var sonicWall = new SonicWall("admin", "secret");
+        await sonicWall.StartAsync(0);
+        var parameters = new Dictionary<string, string> { ["sonicwall_address"] = sonicWall.Url, ["cert_name"] = "www", ["allow_invalid_tls"] = "true" };
+        var credentials = new Dictionary<string, string> { ["username"] = "admin", ["password"] = "secret" };
+
+        await using (var first = await Deployment.Start())
+        {
+            AssertSucceeded(await first.Run("Syvivel.Providers.DeploymentTasks.SonicWall", parameters, credentials));
+        }
+
+        sonicWall.Use(Assert.Single(sonicWall.Running.Certificates.Keys));
+        await Task.Delay(1100); // names carry the time to the second
+
+        await using var second = await Deployment.Start();
+        AssertSucceeded(await second.Run("Syvivel.Providers.DeploymentTasks.SonicWall", parameters, credentials));
+
+        var (name, pem) = Assert.Single(sonicWall.Running.Certificates);
+        Assert.Equal(second.Leaf.Thumbprint, Thumbprint(pem));
+        Assert.Equal(name, sonicWall.Running.Management);
+        Assert.Equal(name, sonicWall.Running.SslVpn);
+    }
+
+    [Fact]
+    public async Task APreviewChangesNothing()
+    {
+        await using var deployment = await Deployment.Start();
+        await using var sonicWall = new SonicWall("admin", "secret");
+        await sonicWall.StartAsync(0);
+
+        var results = await deployment.Run("Syvivel.Providers.DeploymentTasks.SonicWall",
+            new() { ["sonicwall_address"] = sonicWall.Url, ["cert_name"] = "www", ["allow_invalid_tls"] = "true" },
+            new() { ["username"] = "admin", ["password"] = "secret" }, preview: true);
+
+        AssertSucceeded(results);
+        Assert.StartsWith($"Connected to SonicWall {sonicWall.Url}/ as 'admin'. Would import it as certificate 'www_", Assert.Single(results).Message);
+        Assert.Empty(sonicWall.Pending.Certificates);
+        Assert.Equal(0, deployment.Hub.Tokens.Count);
+    }
+
+    [Fact]
+    public async Task ARefusedSignInFailsTheDeployment()
+    {
+        await using var deployment = await Deployment.Start();
+        await using var sonicWall = new SonicWall("admin", "secret");
+        await sonicWall.StartAsync(0);
+
+        var results = await deployment.Run("Syvivel.Providers.DeploymentTasks.SonicWall",
+            new() { ["sonicwall_address"] = sonicWall.Url, ["cert_name"] = "www", ["allow_invalid_tls"] = "true" },
+            new() { ["username"] = "admin", ["password"] = "wrong" });
+
+        Assert.StartsWith("SonicWall: access denied", Assert.Single(results).Message);
+        Assert.False(results[0].IsSuccess);
+        Assert.Empty(sonicWall.Pending.Certificates);
+    }
 }

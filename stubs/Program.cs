@@ -25,6 +25,7 @@ internal static class StubsProgram
             "fortigate" => new FortiGate(args[2]),
             "netscaler" => new NetScaler(args[2], args[3]),
             "panos" => new PanOs(args[2], args[3]),
+            "sonicwall" => new SonicWall(args[2], args[3]),
             "kemp" => new KempLoadMaster(args[2], args[3], args.ElementAtOrDefault(4)),
             _ => throw new ArgumentException("Unknown stand-in " + args[0])
         };
