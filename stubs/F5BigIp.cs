@@ -28,6 +28,8 @@ public class F5BigIp(string username, string password) : StubServer
 
     public List<string> SyncedGroups { get; } = [];
 
+    protected override IEnumerable<KeyValuePair<string, string>> Installed => Objects;
+
     private static IResult Error(int code, string message) => Results.Json(new { code, message }, statusCode: code);
 
     protected override async Task<IResult> Handle(HttpContext context, string path)

@@ -31,6 +31,8 @@ public class FortiGate : StubServer
     /// </summary>
     public Dictionary<string, JsonObject> Objects { get; } = [];
 
+    protected override IEnumerable<KeyValuePair<string, string>> Installed => Certificates.Values.Select(c => KeyValuePair.Create(c.Name, c.Pem)).Concat(CaCertificates);
+
     public FortiGate(string apiToken)
     {
         _apiToken = apiToken;

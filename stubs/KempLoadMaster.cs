@@ -35,6 +35,8 @@ public class KempLoadMaster(string username, string password, string? apiKey) : 
 
     public List<VirtualService> VirtualServices { get; } = [];
 
+    protected override IEnumerable<KeyValuePair<string, string>> Installed => Certificates.Concat(Intermediates);
+
     public void AddVirtualService(string nickName, params string[] certificates) => VirtualServices.Add(Assign(new VirtualService { Index = (VirtualServices.Count + 1).ToString(), NickName = nickName }, certificates));
 
     private VirtualService Assign(VirtualService service, IEnumerable<string> certificates)

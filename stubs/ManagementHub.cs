@@ -14,6 +14,8 @@ public class ManagementHub(byte[] pfx) : StubServer
 
     public int Downloads { get; private set; }
 
+    protected override IEnumerable<KeyValuePair<string, string>> Installed => [];
+
     protected override Task<IResult> Handle(HttpContext context, string path)
     {
         var parts = path.Split('/');

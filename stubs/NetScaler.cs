@@ -23,6 +23,8 @@ public class NetScaler(string username, string password) : StubServer
 
     public int Saves { get; private set; }
 
+    protected override IEnumerable<KeyValuePair<string, string>> Installed => Files;
+
     private static IResult Reply(int status, int errorcode = 0, string message = "Done", JsonObject? extra = null)
     {
         var body = extra ?? new JsonObject();

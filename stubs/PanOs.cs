@@ -26,6 +26,8 @@ public partial class PanOs(string username, string password) : StubServer
     /// </summary>
     public Dictionary<string, Entry> Running { get; } = [];
 
+    protected override IEnumerable<KeyValuePair<string, string>> Installed => Running.Select(e => KeyValuePair.Create(e.Key, e.Value.PublicKey));
+
     [GeneratedRegex(@"^(?:/config/shared|/config/devices/entry\[@name='localhost\.localdomain'\]/vsys/entry\[@name='(vsys\d+)'\])/certificate/entry\[@name='([^']+)'\]$")]
     private static partial Regex CertificateXPath();
 

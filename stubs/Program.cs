@@ -30,6 +30,7 @@ internal static class StubsProgram
             _ => throw new ArgumentException("Unknown stand-in " + args[0])
         };
 
+        stub.Report = Console.WriteLine;
         await stub.StartAsync(int.Parse(args[1]), https: args[0] != "hub");
         Console.WriteLine($"{args[0]} stand-in listening on {stub.Url}");
 

@@ -34,6 +34,8 @@ public class SonicWall(string username, string password) : StubServer
 
     public Config Pending { get; private set; } = new();
 
+    protected override IEnumerable<KeyValuePair<string, string>> Installed => Running.Certificates;
+
     /// <summary>
     /// Another administrator is managing the firewall, until a sign-in overrides them.
     /// </summary>

@@ -22,7 +22,17 @@ public abstract class StubServer : IAsyncDisposable
     /// </summary>
     public string Url { get; private set; } = "";
 
+    /// <summary>
+    /// Where the start prints each certificate that a request installs or replaces.
+    /// </summary>
+    public Action<string>? Report { get; set; }
+
     protected abstract Task<IResult> Handle(HttpContext context, string path);
+
+    /// <summary>
+    /// The stand-in's certificates by name, as PEM text.
+    /// </summary>
+    protected abstract IEnumerable<KeyValuePair<string, string>> Installed { get; }
 
     /// <param name="port">0 picks a free port.</param>
     public async Task StartAsync(int port, bool https = true)
@@ -45,7 +55,15 @@ public abstract class StubServer : IAsyncDisposable
             await _gate.WaitAsync();
             try
             {
-                return await Handle(context, path ?? "");
+                var before = Installed.ToDictionary();
+                var result = await Handle(context, path ?? "");
+                foreach (var (name, pem) in Installed.Where(c => c.Value.Contains("BEGIN CERTIFICATE") && before.GetValueOrDefault(c.Key) != c.Value))
+                {
+                    using var certificate = X509Certificate2.CreateFromPem(pem);
+                    Report?.Invoke($"installed {name}: {certificate.Subject}, thumbprint {certificate.Thumbprint}");
+                }
+
+                return result;
             }
             finally
             {
