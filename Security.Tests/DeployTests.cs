@@ -160,7 +160,7 @@ public class DeployTests
         AssertSucceeded(results);
         Assert.StartsWith($"Connected to SonicWall {sonicWall.Url}/ as 'admin'. Would import it as certificate 'www_", Assert.Single(results).Message);
         Assert.Empty(sonicWall.Pending.Certificates);
-        Assert.Equal(0, deployment.Hub.Tokens.Count);
+        Assert.Empty(deployment.Hub.Tokens);
     }
 
     [Fact]

@@ -27,11 +27,12 @@ internal static class StubsProgram
             "panos" => new PanOs(args[2], args[3]),
             "sonicwall" => new SonicWall(args[2], args[3]),
             "kemp" => new KempLoadMaster(args[2], args[3], args.ElementAtOrDefault(4)),
+            "google" => new GoogleCloudApi(File.ReadAllText(args[2])),
             _ => throw new ArgumentException("Unknown stand-in " + args[0])
         };
 
         stub.Report = Console.WriteLine;
-        await stub.StartAsync(int.Parse(args[1]), https: args[0] != "hub");
+        await stub.StartAsync(int.Parse(args[1]), https: args[0] is not ("hub" or "google"));
         Console.WriteLine($"{args[0]} stand-in listening on {stub.Url}");
 
         if (stub is ManagementHub)
