@@ -683,10 +683,10 @@ namespace Syvivel.Providers.DeploymentTasks
                 }
                 catch (System.Text.Json.JsonException) { }
 
-                var message = body?["message"]?.GetValue<string>()?.Trim();
+                var message = (body as JsonObject)?["message"]?.GetValue<string>()?.Trim();
                 // A missing errorcode counts as 0, so success then depends only on the HTTP
                 // status.
-                var errorCode = body?["errorcode"]?.GetValue<int>() ?? 0;
+                var errorCode = (body as JsonObject)?["errorcode"]?.GetValue<int>() ?? 0;
 
                 // 401 and 403 always throw, because no later call can succeed with the same
                 // credentials.

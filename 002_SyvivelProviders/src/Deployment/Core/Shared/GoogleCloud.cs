@@ -89,7 +89,7 @@ namespace Syvivel.Providers.Deployment.Core.Shared
             try
             {
                 // Malformed text throws JsonException. The text "null" parses to a null node,
-                // which the json?[...] test below rejects.
+                // which the JsonObject test below rejects along with an array or bare value.
                 json = JsonNode.Parse(serviceAccountKey);
             }
             catch (JsonException)
@@ -99,7 +99,7 @@ namespace Syvivel.Providers.Deployment.Core.Shared
 
             // A key of any other type, or one without a client email or private key, gets the same
             // message as text that isn't JSON.
-            if ((string)json?["type"] != "service_account"
+            if (json is not JsonObject || (string)json["type"] != "service_account"
              || string.IsNullOrEmpty((string)json["client_email"])
              || string.IsNullOrEmpty((string)json["private_key"]))
             {
