@@ -142,7 +142,7 @@ namespace Syvivel.Server.HubService.LocalAdmin
           options.ListenUnixSocket(socketPath);
         });
 
-        authScheme = "LocalAdminUnixPeer";
+        authScheme = UnixPeerAuthSchemeHandler.SchemeName;
         builder.Services.AddAuthentication(authScheme)
           .AddScheme<UnixPeerAuthSchemeOptions, UnixPeerAuthSchemeHandler>(authScheme, _ => { });
       }

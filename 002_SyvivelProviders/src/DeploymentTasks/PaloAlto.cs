@@ -234,7 +234,7 @@ namespace Syvivel.Providers.DeploymentTasks
                 // a new random passphrase: 16 bytes, hex-encoded into 32 characters.
                 using var content = NetworkDevice.MultipartForm(new[]
                 {
-                    ("key", (string)null, Encoding.ASCII.GetBytes(_apiKey)),
+                    ("key", null, Encoding.ASCII.GetBytes(_apiKey)),
                     ("passphrase", null, Encoding.ASCII.GetBytes(Convert.ToHexString(RandomNumberGenerator.GetBytes(16)))),
                     ("file", name + ".pem", Encoding.ASCII.GetBytes(pem))
                 });
